@@ -21,7 +21,7 @@ namespace IceCapEvent
             // build the json string to send
             string delim = "";
             string json = "{ 'event':'";
-            json += args[0];
+            json += Escape(args[0]);
             json += "',";
             json += "'parms': {";
             int i;
@@ -41,9 +41,9 @@ namespace IceCapEvent
                 string name = nameValue.Substring(0, pos);
                 // Only the first '=' splits, so "a=b=c" gives name "a" and value "b=c".
                 string value = nameValue.Substring(pos+1); 
-                // Names and values are inserted verbatim, so a quote or comma inside an argument
-                // changes the message structure; quotes are single, not standard JSON.
-                json += delim + "'" + name + "':'" + value + "'";
+                // Names and values are escaped, so a quote or comma inside an argument stays in its
+                // text; quotes are single, not standard JSON.
+                json += delim + "'" + Escape(name) + "':'" + Escape(value) + "'";
                 delim = ",";
             }
 
@@ -61,6 +61,12 @@ namespace IceCapEvent
             pipe.Close();
 
             return 0;
+        }
+
+        // Puts a backslash before each backslash and quote, so the text cannot end its quotes.
+        static string Escape(string text)
+        {
+            return text.Replace("\\", "\\\\").Replace("'", "\\'");
         }
     }
 

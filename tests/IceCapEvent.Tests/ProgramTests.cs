@@ -28,9 +28,9 @@ public class ProgramTests
             return message;
         });
 
-        var (code, output) = Run("addTab", "name=Build", "url=a=b", "title=");
+        var (code, output) = Run("addTab", "name=Build", "url=a=b", "title=", @"path=C:\it's");
 
-        Assert.Equal("{ 'event':'addTab','parms': {'name':'Build','url':'a=b','title':''}}", await server);
+        Assert.Equal("{ 'event':'addTab','parms': {'name':'Build','url':'a=b','title':'','path':'C:\\\\it\\'s'}}", await server);
         Assert.Equal("ok", output.Trim());
         Assert.Equal(0, code);
     }
