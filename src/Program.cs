@@ -85,12 +85,12 @@ namespace IceCapEvent
         public string ReadString()
         {
             const int bytesToRead = 1024 * 4;
-            byte[] c = new byte[bytesToRead];
+            byte[] inBuffer = new byte[bytesToRead];
             // A single Read returns at most 4096 bytes, so only what the server has sent in one
             // message (up to that size) is returned; any longer reply is cut off.
-            int byteCount = ioStream.Read(c, 0, bytesToRead);
+            int byteCount = ioStream.Read(inBuffer, 0, bytesToRead);
 
-            return streamEncoding.GetString(c, 0, byteCount);
+            return streamEncoding.GetString(inBuffer, 0, byteCount);
         }
 
         public int WriteString(string outString)
